@@ -10,6 +10,8 @@ namespace RenvoNor
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
+            // Closing the start dialogs below, shown while no other window exists, must not end the app.
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
             DatabaseHelper.InitialiserDatabase(false);
             
@@ -73,6 +75,7 @@ namespace RenvoNor
                 config.ShowDialog();
             }
 
+            ShutdownMode = ShutdownMode.OnLastWindowClose;
             bool dashboardDeJaOuvert = Application.Current.Windows.OfType<DashboardWindow>().Any();
             bool mainWindowActive = Application.Current.Windows.OfType<MainWindow>().Any();
             

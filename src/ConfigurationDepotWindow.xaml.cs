@@ -165,9 +165,17 @@ namespace RenvoNor
                     cmdInsert.ExecuteNonQuery();
                 }
 
-                // Mettre à jour le dépôt actif si son nom a changé
+                // Renommer le dépôt actif si son nom a changé : la base actuelle prend le nouveau
+                // nom, sauf si une base de ce nom existe déjà, sur laquelle on bascule alors.
                 if (DatabaseHelper.NomDepotActuel != nom.Replace(" ", "_").ToLowerInvariant())
                 {
+                    string nouveauChemin = DatabaseHelper.GetDbFilePath(nom);
+                    if (!File.Exists(nouveauChemin))
+                    {
+                        // Pooled connections keep the file open, so they are cleared before the move.
+                        SqliteConnection.ClearAllPools();
+                        File.Move(DatabaseHelper.GetDbFilePath(), nouveauChemin);
+                    }
                     DatabaseHelper.NomDepotActuel = nom;
                 }
 

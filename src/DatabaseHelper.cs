@@ -305,7 +305,9 @@ namespace RenvoNor
 
         /// <summary>
         /// Creates any missing tables; existing tables and their rows are left as they are.
-        /// ModeDepotVierge is set to the inverse of the argument.
+        /// ModeDepotVierge is set to the inverse of the argument. With remplirParDefaut, a base
+        /// whose Produits table is empty gets the default drinks catalogue (stock and prices at
+        /// 0); a second call, or a base that already has products, adds nothing.
         /// </summary>
         public static void InitialiserDatabase(bool remplirParDefaut = false)
         {
@@ -464,6 +466,29 @@ namespace RenvoNor
                 // QuantiteParCasier exists only through this ALTER and is absent from the CREATE
                 // above, so this line is always needed.
                 try { new SqliteCommand("ALTER TABLE Produits ADD COLUMN QuantiteParCasier INTEGER DEFAULT 1;", connection).ExecuteNonQuery(); } catch { }
+                try { new SqliteCommand("ALTER TABLE Commandes ADD COLUMN EstACredit INTEGER DEFAULT 0;", connection).ExecuteNonQuery(); } catch { }
+
+                // One product per crate type that the crate screens know.
+                if (remplirParDefaut && (long)new SqliteCommand("SELECT COUNT(*) FROM Produits;", connection).ExecuteScalar()! == 0)
+                {
+                    var catalogueBoissons = new (string Nom, string TypeCasier, int QuantiteParCasier)[]
+                    {
+                        ("Bock", "B12", 12), ("Flag", "B24", 24), ("Castel", "B12 GM", 12),
+                        ("Guinness", "B20", 20), ("Fanta", "COCA B16", 16), ("Coca-Cola", "COCA B 24", 24),
+                        ("Ivoire", "IVOIRE B12", 12), ("Heineken", "CASIER HEINEKEN VERT", 24),
+                        ("Desperados", "CASIER DESPE RHINO ORANGE", 24)
+                    };
+                    foreach (var produit in catalogueBoissons)
+                    {
+                        using (var cmdProduit = new SqliteCommand("INSERT INTO Produits (Nom, Stock, PrixVente, StockAlerte, TypeCasier, QuantiteParCasier) VALUES (@nom, 0, 0, 0, @casier, @qte);", connection))
+                        {
+                            cmdProduit.Parameters.AddWithValue("@nom", produit.Nom);
+                            cmdProduit.Parameters.AddWithValue("@casier", produit.TypeCasier);
+                            cmdProduit.Parameters.AddWithValue("@qte", produit.QuantiteParCasier);
+                            cmdProduit.ExecuteNonQuery();
+                        }
+                    }
+                }
             }
         }
 

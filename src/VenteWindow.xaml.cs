@@ -204,7 +204,7 @@ namespace RenvoNor
             using var transaction = conn.BeginTransaction();
             try
             {
-                string sqlVente = "INSERT INTO Ventes (Client, Livreur, Date, MontantTotal, ModePaiement) VALUES (@client, @livreur, @date, @total, 'ESPECES'); SELECT last_insert_rowid();";
+                string sqlVente = "INSERT INTO Ventes (Client, Livreur, Date, MontantTotal, ModePaiement) VALUES (@client, @livreur, @date, @total, 'PAYÉ'); SELECT last_insert_rowid();";
                 long venteId;
                 using (var cmd = new SqliteCommand(sqlVente, conn, transaction))
                 {
