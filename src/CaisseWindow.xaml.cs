@@ -249,9 +249,6 @@ namespace RenvoNor
         /// </summary>
         public static void ClotureAutomatiqueDeSecurite()
         {
-            var ventes = ChargerVentesDuJour();
-            if (ventes.Count == 0) return;
-
             using (var conn = DatabaseHelper.GetConnection())
             {
                 conn.Open();
@@ -262,7 +259,8 @@ namespace RenvoNor
                 }
             }
 
-            EnregistrerCloture(ventes, CalculerTotaux(ventes));
+            var ventes = ChargerVentesDuJour();
+            if (ventes.Count > 0) EnregistrerCloture(ventes, CalculerTotaux(ventes));
         }
 
         private void AfficherTotaux()
