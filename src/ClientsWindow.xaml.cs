@@ -205,8 +205,8 @@ namespace RenvoNor
         {
             if (dgClients.SelectedItem is ClientModel s)
             {
-                // The row is deleted by Id; if it is the one being edited, idEnCours still points
-                // at it until the form is cleared.
+                // The row is deleted by Id; if it is the one being edited, the form is cleared so
+                // no update is sent for a deleted client.
                 if (MessageBox.Show("Voulez-vous vraiment supprimer le client '" + s.Nom + "' ?", "Confirmation de suppression", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                 {
                     using (var conn = DatabaseHelper.GetConnection())
@@ -218,6 +218,7 @@ namespace RenvoNor
                             cmd.ExecuteNonQuery();
                         }
                     }
+                    if (idEnCours == s.Id) ViderChampsClient();
                     ChargerDonnees();
                     MessageBox.Show("Client supprimé avec succès.", "Succès", MessageBoxButton.OK, MessageBoxImage.Information);
                 }

@@ -341,6 +341,8 @@ namespace RenvoNor
                     {
                         trans.Rollback();
                         MessageBox.Show("Erreur lors de l'enregistrement : " + ex.Message, "Erreur", MessageBoxButton.OK, MessageBoxImage.Error);
+                        // The form keeps the supplier and quantities, so the order can be saved again.
+                        return;
                     }
                 }
             }

@@ -160,8 +160,9 @@ namespace RenvoNor
                 panelContenu.Children.Add(new TextBlock { Text = $"Reste Dû : {credit.ResteDu:N0} FCFA", FontSize = 16, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#DC2626")), Margin = new Thickness(0, 0, 0, 15) });
                 panelContenu.Children.Add(new TextBlock { Text = "Montant versé par le client (Acompte ou Total) :", FontSize = 13, FontWeight = FontWeights.SemiBold, Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#374151")), Margin = new Thickness(0, 0, 0, 5) });
 
-                // The box is pre-filled with the full amount owed, written without decimals.
-                TextBox txtMontantVerse = new TextBox { Text = credit.ResteDu.ToString("0", CultureInfo.InvariantCulture), Height = 40, FontSize = 15, FontWeight = FontWeights.Bold, VerticalContentAlignment = VerticalAlignment.Center, Padding = new Thickness(10, 0, 10, 0) };
+                // The box is pre-filled with the full amount owed, with its decimals, so validating
+                // it settles the credit exactly.
+                TextBox txtMontantVerse = new TextBox { Text = credit.ResteDu.ToString(CultureInfo.InvariantCulture), Height = 40, FontSize = 15, FontWeight = FontWeights.Bold, VerticalContentAlignment = VerticalAlignment.Center, Padding = new Thickness(10, 0, 10, 0) };
                 panelContenu.Children.Add(txtMontantVerse);
 
                 StackPanel panelBoutons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 20, 0, 0) };

@@ -235,11 +235,13 @@ namespace RenvoNor
                 doc.Blocks.Add(pTitle);
 
                 Paragraph pInfo = new Paragraph();
-                // Id padded to four digits, so sale 42 prints as "FV0042/26"; larger ids just grow
-                // longer.
-                pInfo.Inlines.Add(new Run($"N° Facture : FV{_venteId:D4}/26\n"));
-                // Prints today's date, not the sale date shown in the header.
-                pInfo.Inlines.Add(new Run($"Date : {DateTime.Today:dd/MM/yyyy}\n"));
+                // The invoice carries the sale date shown in the header; a date that does not
+                // parse falls back to today.
+                DateTime dateVente = DateTime.TryParse(_venteModel.Date, out DateTime dateLue) ? dateLue : DateTime.Today;
+                // Id padded to four digits and followed by the sale's year, so sale 42 of 2026
+                // prints as "FV0042/26"; larger ids just grow longer.
+                pInfo.Inlines.Add(new Run($"N° Facture : FV{_venteId:D4}/{dateVente:yy}\n"));
+                pInfo.Inlines.Add(new Run($"Date : {dateVente:dd/MM/yyyy}\n"));
                 pInfo.Inlines.Add(new Run($"Client : {txtClient.Text.Replace("Client : ", "")}\n"));
                 pInfo.Inlines.Add(new Run($"Livreur : {_nomLivreur}\n\n"));
                 pInfo.FontSize = 10;

@@ -98,13 +98,14 @@ namespace RenvoNor
         {
             get
             {
-                // Blank or unparsable input counts as 0, so Montant becomes 0 and MontantStr empty
-                // instead of raising an error.
+                // Blank, unparsable or negative input counts as 0, so Montant becomes 0 and
+                // MontantStr empty instead of raising an error, and the order total leaves out the
+                // line that the save leaves out.
                 if (string.IsNullOrWhiteSpace(_quantiteStr)) return 0m;
                 // The comma becomes a dot before invariant parsing, so "2,5" gives 2.5; input with
                 // both separators, such as "1.000,5", fails and yields 0.
                 var normalized = _quantiteStr.Trim().Replace(',', '.');
-                return decimal.TryParse(normalized, NumberStyles.Any, CultureInfo.InvariantCulture, out var v) ? v : 0m;
+                return decimal.TryParse(normalized, NumberStyles.Any, CultureInfo.InvariantCulture, out var v) && v > 0 ? v : 0m;
             }
         }
 

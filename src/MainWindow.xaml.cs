@@ -1,5 +1,6 @@
 using Microsoft.Data.Sqlite;
 using System;
+using System.Security.Cryptography;
 using System.Windows;
 
 namespace RenvoNor
@@ -54,7 +55,8 @@ namespace RenvoNor
 
                     // Vérifier s'il existe des comptes très clairement actifs
                     string sqlCount = "SELECT COUNT(*) FROM Utilisateurs WHERE TRIM(COALESCE(Nom, '')) != '';";
-                    long nbUtilisateurs = (long)new SqliteCommand(sqlCount, conn).ExecuteScalar();
+                    long nbUtilisateurs;
+                    using (var cmdCount = new SqliteCommand(sqlCount, conn)) { nbUtilisateurs = (long)cmdCount.ExecuteScalar()!; }
 
                     // Le compte est ACTIF uniquement SI :
                     // 1. La case à cocher dans les paramètres est cochée (ActiverControleCompte = 1)
@@ -64,8 +66,30 @@ namespace RenvoNor
             }
             catch
             {
-                return false;
+                // Une base illisible ou verrouillée demande la connexion plutôt que d'ouvrir le tableau de bord sans contrôle.
+                return true;
             }
+        }
+
+        /// <summary>
+        /// Mot de passe haché avec un sel aléatoire (PBKDF2-SHA256), stocké sous la forme "PBKDF2$sel$hash" en Base64.
+        /// </summary>
+        public static string HacherMotDePasse(string motDePasse)
+        {
+            byte[] sel = RandomNumberGenerator.GetBytes(16);
+            byte[] hash = Rfc2898DeriveBytes.Pbkdf2(motDePasse, sel, 100000, HashAlgorithmName.SHA256, 32);
+            return $"PBKDF2${Convert.ToBase64String(sel)}${Convert.ToBase64String(hash)}";
+        }
+
+        /// <summary>
+        /// Un mot de passe enregistré avant le hachage est encore en clair et se compare tel quel.
+        /// </summary>
+        private static bool VerifierMotDePasse(string motDePasse, string stocke)
+        {
+            string[] parties = stocke.Split('$');
+            if (parties.Length != 3 || parties[0] != "PBKDF2") return motDePasse == stocke;
+            byte[] hash = Rfc2898DeriveBytes.Pbkdf2(motDePasse, Convert.FromBase64String(parties[1]), 100000, HashAlgorithmName.SHA256, 32);
+            return CryptographicOperations.FixedTimeEquals(hash, Convert.FromBase64String(parties[2]));
         }
 
         private void OuvrirDashboardDirectement(string nomUtilisateur, string role)
@@ -103,17 +127,35 @@ namespace RenvoNor
                     string sqlCreate = "CREATE TABLE IF NOT EXISTS Utilisateurs (Id INTEGER PRIMARY KEY AUTOINCREMENT, Nom TEXT, MotDePasse TEXT, Role TEXT);";
                     using (var cmdCreate = new SqliteCommand(sqlCreate, conn)) { cmdCreate.ExecuteNonQuery(); }
 
-                    string sql = "SELECT Role FROM Utilisateurs WHERE LOWER(TRIM(Nom)) = LOWER(@nom) AND MotDePasse = @mdp LIMIT 1";
+                    string sql = "SELECT Id, Role, COALESCE(MotDePasse, '') FROM Utilisateurs WHERE LOWER(TRIM(Nom)) = LOWER(@nom)";
+                    long idTrouve = 0;
+                    string mdpStocke = string.Empty;
                     using (var cmd = new SqliteCommand(sql, conn))
                     {
                         cmd.Parameters.AddWithValue("@nom", user);
-                        cmd.Parameters.AddWithValue("@mdp", pass);
-                        object resultat = cmd.ExecuteScalar();
-
-                        if (resultat != null && resultat != DBNull.Value)
+                        using (var reader = cmd.ExecuteReader())
                         {
-                            loginValide = true;
-                            roleTrouve = resultat.ToString() ?? "Caissier";
+                            while (!loginValide && reader.Read())
+                            {
+                                mdpStocke = reader.GetString(2);
+                                if (!reader.IsDBNull(1) && VerifierMotDePasse(pass, mdpStocke))
+                                {
+                                    loginValide = true;
+                                    idTrouve = reader.GetInt64(0);
+                                    roleTrouve = reader.GetString(1);
+                                }
+                            }
+                        }
+                    }
+
+                    // Un mot de passe encore en clair est remplacé par son hachage à sa première connexion réussie.
+                    if (loginValide && !mdpStocke.StartsWith("PBKDF2$"))
+                    {
+                        using (var cmdHache = new SqliteCommand("UPDATE Utilisateurs SET MotDePasse = @mdp WHERE Id = @id", conn))
+                        {
+                            cmdHache.Parameters.AddWithValue("@mdp", HacherMotDePasse(pass));
+                            cmdHache.Parameters.AddWithValue("@id", idTrouve);
+                            cmdHache.ExecuteNonQuery();
                         }
                     }
                 }

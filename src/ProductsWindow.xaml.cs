@@ -212,13 +212,11 @@ namespace RenvoNor
             if (dgProduits.SelectedItem is ProduitModel p)
             {
                 txtNomProduit.Text = p.Nom;
-                // "0.##" keeps at most two decimals, so a stock of 2.345 is shown as 2.35 and is
-                // saved that way if the form is submitted.
-                txtStockInitial.Text = p.Stock.ToString("0.##", CultureInfo.InvariantCulture);
-                txtStockAlerte.Text = p.StockAlerte.ToString("0.##", CultureInfo.InvariantCulture);
-                // The price is shown without decimals, so editing a price such as 12.5 puts "13"
-                // in the box and saving writes 13 unless it is retyped.
-                txtPrixVente.Text = p.PrixVente.ToString("0", CultureInfo.InvariantCulture);
+                // Values are shown with all their decimals, so saving the form unchanged writes
+                // back the stored stock, alert level and price.
+                txtStockInitial.Text = p.Stock.ToString(CultureInfo.InvariantCulture);
+                txtStockAlerte.Text = p.StockAlerte.ToString(CultureInfo.InvariantCulture);
+                txtPrixVente.Text = p.PrixVente.ToString(CultureInfo.InvariantCulture);
                 txtTypeCasier.Text = p.TypeCasier;
                 txtQuantiteParCasier.Text = p.QuantiteParCasier.ToString();
                 // Setting this Id switches the save button from insert to update for this row.
@@ -253,6 +251,14 @@ namespace RenvoNor
                             cmd.Parameters.AddWithValue("@id", p.Id);
                             cmd.ExecuteNonQuery();
                         }
+                    }
+                    // Deleting the product being edited also ends its edit, so no update is sent
+                    // for a deleted row.
+                    if (produitIdEnCoursModification == p.Id)
+                    {
+                        txtNomProduit.Clear(); txtStockInitial.Clear(); txtStockAlerte.Clear(); txtPrixVente.Clear(); txtTypeCasier.Clear(); txtQuantiteParCasier.Clear();
+                        produitIdEnCoursModification = null;
+                        btnAjouter.Content = "+ Enregistrer le Produit";
                     }
                     // Reloading rebuilds the list from the database, so the grid reflects the
                     // deletion and any other change.

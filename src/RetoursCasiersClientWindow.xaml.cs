@@ -91,8 +91,9 @@ namespace RenvoNor
             }
             else
             {
-                // Filtre par nom du Client dans le bilan
-                string f = filter.Replace("'", "''");
+                // Filtre par nom du Client dans le bilan ; *, %, [ et ] sont mis entre crochets pour
+                // être cherchés tels quels par LIKE.
+                string f = string.Concat(filter.Select(c => "*%[]".Contains(c) ? $"[{c}]" : c.ToString())).Replace("'", "''");
                 _vueBilan.RowFilter = $"Client LIKE '%{f}%'";
             }
         }
@@ -200,7 +201,8 @@ namespace RenvoNor
                         }
                         AjouterQuantite(lignesDict[vId], type, qteDue);
 
-                        // Remplir le Bilan Croisé des Clients
+                        // Remplir le Bilan Croisé des Clients, sous le libellé des retours
+                        type = LibelleCasier(type);
                         if (!bilanData.ContainsKey(client))
                             bilanData[client] = new Dictionary<string, decimal>();
                         if (!bilanData[client].ContainsKey(type))
@@ -227,8 +229,8 @@ namespace RenvoNor
                         {
                             AjouterQuantite(lignesDict[vId], type, -qteRet);
                         }
-                        // The bilan is keyed by the exact type string from Produits, so a return
-                        // is deducted only when its stored label matches that string exactly.
+                        // The bilan is keyed by the fixed labels that BtnValiderRetours_Click
+                        // stores, so each return is deducted from its own column.
                         if (bilanData.ContainsKey(client) && bilanData[client].ContainsKey(type))
                         {
                             bilanData[client][type] -= qteRet;
@@ -321,6 +323,26 @@ namespace RenvoNor
             else if (tc.Contains("HEINEKEN VERT")) ligne.HeinekenVert_Du += qte;
             else if (tc.Contains("DESPE") || tc.Contains("ORANGE")) ligne.DespeOrange_Du += qte;
             else ligne.B12_Du += qte;
+        }
+
+        /// <summary>
+        /// The fixed label under which BtnValiderRetours_Click saves the returns of the column
+        /// that AjouterQuantite puts this type in; "IVOIRE VERT" has no column and keeps its own.
+        /// </summary>
+        private static string LibelleCasier(string typeCasier)
+        {
+            string tc = typeCasier.ToUpper();
+            if (tc.Contains("IVOIRE VERT")) return typeCasier;
+            if (tc.Contains("B12 GM")) return "B12 GM";
+            if (tc.Contains("IVOIRE B12")) return "IVOIRE B12";
+            if (tc.Contains("B12")) return "B12";
+            if (tc.Contains("COCA B 24")) return "COCA B 24";
+            if (tc.Contains("B24")) return "B24";
+            if (tc.Contains("B20")) return "B20";
+            if (tc.Contains("COCA B16")) return "COCA B16";
+            if (tc.Contains("HEINEKEN VERT")) return "CASIER HEINEKEN VERT";
+            if (tc.Contains("DESPE") || tc.Contains("ORANGE")) return "CASIER DESPE RHINO ORANGE";
+            return "B12";
         }
 
         private void BtnValiderRetours_Click(object sender, RoutedEventArgs e)

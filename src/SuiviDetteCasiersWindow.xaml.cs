@@ -157,16 +157,17 @@ namespace RenvoNor
                     }
                 }
 
-                // Charger le solde des casiers par Fournisseur et Type de Casier
+                // Charger le solde des casiers par Fournisseur et Type de Casier ; une ligne sans type
+                // compte comme STANDARD, le type sous lequel ses retours sont enregistrés.
                 string queryCasiers = @"
                     SELECT f.Id, COALESCE(f.Nom, 'Inconnu'), COALESCE(lc.TypeCasier, 'STANDARD') as TypeC,
                            COALESCE(SUM(lc.Quantite), 0) as Reçus,
-                           COALESCE((SELECT SUM(r.NombreCasiersRendus) FROM RetoursCasiers r WHERE r.FournisseurId = f.Id AND r.TypeCasier = lc.TypeCasier), 0) as Rendus
+                           COALESCE((SELECT SUM(r.NombreCasiersRendus) FROM RetoursCasiers r WHERE r.FournisseurId = f.Id AND r.TypeCasier = COALESCE(lc.TypeCasier, 'STANDARD')), 0) as Rendus
                     FROM LignesCommande lc
                     JOIN Commandes c ON lc.CommandeId = c.Id
                     JOIN Fournisseurs f ON c.FournisseurId = f.Id
                     WHERE c.EstACredit = 1
-                    GROUP BY f.Id, lc.TypeCasier";
+                    GROUP BY f.Id, TypeC";
 
                 using (var cmd = new SqliteCommand(queryCasiers, conn))
                 {

@@ -225,7 +225,7 @@ namespace RenvoNor
                 SqliteCommand cmd = new SqliteCommand(sql, conn);
                 cmd.Parameters.AddWithValue("@nom", nom);
                 cmd.Parameters.AddWithValue("@role", role);
-                if (!string.IsNullOrEmpty(mdp)) cmd.Parameters.AddWithValue("@mdp", mdp);
+                if (!string.IsNullOrEmpty(mdp)) cmd.Parameters.AddWithValue("@mdp", MainWindow.HacherMotDePasse(mdp));
                 if (utilisateurIdEnCoursModification.HasValue) cmd.Parameters.AddWithValue("@id", utilisateurIdEnCoursModification.Value);
 
                 cmd.ExecuteNonQuery();

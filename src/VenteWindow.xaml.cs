@@ -110,7 +110,10 @@ namespace RenvoNor
                 // sale it reapplies the search filter to the new rows.
                 _vueVentes?.Refresh();
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Erreur lors du chargement des produits : " + ex.Message, "Erreur", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         // Gestionnaire épuré pour la quantité dans le TextBox

@@ -49,7 +49,8 @@ namespace RenvoNor
                 if (string.IsNullOrWhiteSpace(_quantiteStr))
                     return 0;
                 string nettoyee = _quantiteStr.Trim().Replace(',', '.');
-                return decimal.TryParse(nettoyee, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal val)
+                // Une quantité négative compte comme 0, comme la ligne qui ne sera pas enregistrée
+                return decimal.TryParse(nettoyee, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal val) && val > 0
                     ? val
                     : 0;
             }

@@ -133,7 +133,9 @@ namespace RenvoNor
 
                 // The stored name is trimmed and lowercased, and the typed name is already
                 // trimmed, so "  Acme " and "acme" count as the same supplier. When editing, the
-                // row's own Id is excluded so keeping its name is not a duplicate.
+                // row's own Id is excluded so keeping its name is not a duplicate. SQLite's LOWER
+                // folds only ASCII letters, so .NET's lowercase replaces it here ("École" = "école").
+                conn.CreateFunction("lower", (string? texte) => texte?.ToLowerInvariant());
                 string sqlCheck = idEnCours == null 
                     ? "SELECT COUNT(*) FROM Fournisseurs WHERE LOWER(TRIM(Nom)) = LOWER(@nom)" 
                     : "SELECT COUNT(*) FROM Fournisseurs WHERE LOWER(TRIM(Nom)) = LOWER(@nom) AND Id != @id";
