@@ -51,16 +51,14 @@ namespace RenvoNor
                     // 💡 AUTO-MIGRATION SÉCURISÉE : Si la colonne Whatsapp n'existe pas encore, on l'ajoute proprement
                     try
                     {
-                        var checkCol = new SqliteCommand("ALTER TABLE ParametresDepot ADD COLUMN Whatsapp TEXT;", conn);
-                        checkCol.ExecuteNonQuery();
+                        new SqliteCommand("ALTER TABLE ParametresDepot ADD COLUMN Whatsapp TEXT;", conn).ExecuteNonQuery();
                     }
                     catch { /* La colonne existe déjà */ }
 
                     // 💡 AUTO-MIGRATION SÉCURISÉE : Si la colonne ActiverControleCompte n'existe pas encore, on l'ajoute
                     try
                     {
-                        var checkCol2 = new SqliteCommand("ALTER TABLE ParametresDepot ADD COLUMN ActiverControleCompte INTEGER DEFAULT 0;", conn);
-                        checkCol2.ExecuteNonQuery();
+                        new SqliteCommand("ALTER TABLE ParametresDepot ADD COLUMN ActiverControleCompte INTEGER DEFAULT 0;", conn).ExecuteNonQuery();
                     }
                     catch { /* La colonne existe déjà */ }
                 }

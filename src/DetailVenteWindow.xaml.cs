@@ -175,7 +175,7 @@ namespace RenvoNor
             try
             {
                 string nomDepot = "DÉPÔT NON CONFIGURÉ";
-                string adresse = "votre dépôt";
+                string nomDepotPiedDePage = "votre dépôt";
                 string adr = "";
                 string tel = "";
 
@@ -193,9 +193,7 @@ namespace RenvoNor
                             {
                                 string rawName = !reader.IsDBNull(0) ? reader.GetString(0) : "Dépôt non configuré";
                                 nomDepot = rawName.ToUpper();
-                                // The footer uses the depot name, not its address, despite the
-                                // variable name.
-                                adresse = rawName;
+                                nomDepotPiedDePage = rawName;
                                 adr = !reader.IsDBNull(1) ? reader.GetString(1) : "";
                                 tel = !reader.IsDBNull(2) ? reader.GetString(2) : "";
                             }
@@ -308,7 +306,7 @@ namespace RenvoNor
                 pTotal.Margin = new Thickness(0, 5, 0, 15);
                 doc.Blocks.Add(pTotal);
 
-                Paragraph pFooter = new Paragraph(new Run($"Merci pour votre visite !\nÀ bientôt chez {adresse}"))
+                Paragraph pFooter = new Paragraph(new Run($"Merci pour votre visite !\nÀ bientôt chez {nomDepotPiedDePage}"))
                 {
                     FontSize = 9,
                     TextAlignment = TextAlignment.Center,

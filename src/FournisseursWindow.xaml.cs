@@ -73,8 +73,7 @@ namespace RenvoNor
                     // Adds the EstPrincipal column to tables created before it existed. On a table
                     // that already has it SQLite raises a duplicate-column error, which the empty
                     // catch swallows, so this runs on every open.
-                    var cmdBack = new SqliteCommand("ALTER TABLE Fournisseurs ADD COLUMN EstPrincipal INTEGER DEFAULT 0;", conn);
-                    cmdBack.ExecuteNonQuery();
+                    new SqliteCommand("ALTER TABLE Fournisseurs ADD COLUMN EstPrincipal INTEGER DEFAULT 0;", conn).ExecuteNonQuery();
                 }
                 catch { }
             }
@@ -217,13 +216,13 @@ namespace RenvoNor
             // Works from the grid's current selection, not from the row whose button was clicked,
             // so clicking Modifier on a row that is not selected acts on the selected one or shows
             // the warning.
-            if (dgFournisseurs.SelectedItem is FournisseurModel select)
+            if (dgFournisseurs.SelectedItem is FournisseurModel fournisseurSelectionne)
             {
-                txtNom.Text = select.Nom;
-                txtTel.Text = select.Telephone;
-                txtAdresse.Text = select.Adresse;
-                if (chkPrincipal != null) chkPrincipal.IsChecked = select.EstPrincipal;
-                idEnCours = select.Id;
+                txtNom.Text = fournisseurSelectionne.Nom;
+                txtTel.Text = fournisseurSelectionne.Telephone;
+                txtAdresse.Text = fournisseurSelectionne.Adresse;
+                if (chkPrincipal != null) chkPrincipal.IsChecked = fournisseurSelectionne.EstPrincipal;
+                idEnCours = fournisseurSelectionne.Id;
                 btnAjouter.Content = "Mettre à jour";
             }
             else 
@@ -234,9 +233,9 @@ namespace RenvoNor
 
         private void BtnSupprimer_Click(object sender, RoutedEventArgs e)
         {
-            if (dgFournisseurs.SelectedItem is FournisseurModel select)
+            if (dgFournisseurs.SelectedItem is FournisseurModel fournisseurSelectionne)
             {
-                MessageBoxResult result = MessageBox.Show($"Voulez-vous vraiment supprimer le fournisseur '{select.Nom}' ainsi que sa grille tarifaire associée ?", "Confirmation de suppression", MessageBoxButton.YesNo, MessageBoxImage.Warning);
+                MessageBoxResult result = MessageBox.Show($"Voulez-vous vraiment supprimer le fournisseur '{fournisseurSelectionne.Nom}' ainsi que sa grille tarifaire associée ?", "Confirmation de suppression", MessageBoxButton.YesNo, MessageBoxImage.Warning);
                 if (result == MessageBoxResult.Yes)
                 {
                     using (var conn = DatabaseHelper.GetConnection())
@@ -247,13 +246,13 @@ namespace RenvoNor
                         try
                         {
                             var cmdTarif = new SqliteCommand("DELETE FROM TarifsFournisseurs WHERE FournisseurId = @id", conn);
-                            cmdTarif.Parameters.AddWithValue("@id", select.Id);
+                            cmdTarif.Parameters.AddWithValue("@id", fournisseurSelectionne.Id);
                             cmdTarif.ExecuteNonQuery();
                         }
                         catch { }
 
                         var cmd = new SqliteCommand("DELETE FROM Fournisseurs WHERE Id = @id", conn);
-                        cmd.Parameters.AddWithValue("@id", select.Id);
+                        cmd.Parameters.AddWithValue("@id", fournisseurSelectionne.Id);
                         cmd.ExecuteNonQuery();
                     }
                     ChargerDonnees();

@@ -98,9 +98,9 @@ namespace RenvoNor
 
         private void DgVentes_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            if (dgVentes.SelectedItem is VenteHistoriqueModel ventePartItem)
+            if (dgVentes.SelectedItem is VenteHistoriqueModel venteSelectionnee)
             {
-                DetailVenteWindow detailWin = new DetailVenteWindow(ventePartItem);
+                DetailVenteWindow detailWin = new DetailVenteWindow(venteSelectionnee);
                 detailWin.ShowDialog();
                 ChargerHistoriqueVentes();
             }

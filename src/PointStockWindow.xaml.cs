@@ -118,26 +118,26 @@ namespace RenvoNor
 
                                 // a) Calcul Entrées (livraisons d'achats de la journée)
                                 decimal entreesJour = 0;
-                                using (var sqlEntree = new SqliteCommand(@"SELECT COALESCE(SUM(lc.Quantite), 0) 
+                                using (var cmdEntrees = new SqliteCommand(@"SELECT COALESCE(SUM(lc.Quantite), 0) 
                                                         FROM LignesCommande lc 
                                                         JOIN Commandes c ON lc.CommandeId = c.Id 
                                                         WHERE lc.ProduitId = @pid AND c.Date = @date", connection))
                                 {
-                                    sqlEntree.Parameters.AddWithValue("@pid", pid);
-                                    sqlEntree.Parameters.AddWithValue("@date", dateStr);
-                                    entreesJour = Convert.ToDecimal(sqlEntree.ExecuteScalar());
+                                    cmdEntrees.Parameters.AddWithValue("@pid", pid);
+                                    cmdEntrees.Parameters.AddWithValue("@date", dateStr);
+                                    entreesJour = Convert.ToDecimal(cmdEntrees.ExecuteScalar());
                                 }
 
                                 // b) Calcul Sorties (ventes de la journée)
                                 decimal sortiesJour = 0;
-                                using (var sqlSortie = new SqliteCommand(@"SELECT COALESCE(SUM(lv.Quantite), 0) 
+                                using (var cmdSorties = new SqliteCommand(@"SELECT COALESCE(SUM(lv.Quantite), 0) 
                                                         FROM LignesVente lv 
                                                         JOIN Ventes v ON lv.VenteId = v.Id 
                                                         WHERE lv.ProduitId = @pid AND v.Date = @date", connection))
                                 {
-                                    sqlSortie.Parameters.AddWithValue("@pid", pid);
-                                    sqlSortie.Parameters.AddWithValue("@date", dateStr);
-                                    sortiesJour = Convert.ToDecimal(sqlSortie.ExecuteScalar());
+                                    cmdSorties.Parameters.AddWithValue("@pid", pid);
+                                    cmdSorties.Parameters.AddWithValue("@date", dateStr);
+                                    sortiesJour = Convert.ToDecimal(cmdSorties.ExecuteScalar());
                                 }
 
                                 // c) Calcul Stock au Début du Jour : StockDepart = Final - Entrees + Sorties

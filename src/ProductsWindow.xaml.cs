@@ -238,10 +238,10 @@ namespace RenvoNor
                         {
                             // Supplier prices for the product are removed first; the catch lets
                             // the product still be deleted when that table does not exist.
-                            using (var cmd1 = new SqliteCommand("DELETE FROM TarifsFournisseurs WHERE ProduitId = @id", connection))
+                            using (var cmdTarifs = new SqliteCommand("DELETE FROM TarifsFournisseurs WHERE ProduitId = @id", connection))
                             {
-                                cmd1.Parameters.AddWithValue("@id", p.Id);
-                                cmd1.ExecuteNonQuery();
+                                cmdTarifs.Parameters.AddWithValue("@id", p.Id);
+                                cmdTarifs.ExecuteNonQuery();
                             }
                         }
                         catch { }

@@ -37,7 +37,7 @@ namespace RenvoNor
                 conn.Open();
 
                 // Création des tables Utilisateurs et Sessions si inexistantes
-                string sqlSessions = @"
+                string sqlTables = @"
                     CREATE TABLE IF NOT EXISTS Utilisateurs (
                         Id INTEGER PRIMARY KEY AUTOINCREMENT,
                         Nom TEXT NOT NULL,
@@ -52,7 +52,7 @@ namespace RenvoNor
                         HeureDeconnexion TEXT,
                         DureeSession TEXT
                     );";
-                new SqliteCommand(sqlSessions, conn).ExecuteNonQuery();
+                new SqliteCommand(sqlTables, conn).ExecuteNonQuery();
 
                 // Tentative d'ajout de ActiverControleCompte si pas encore migré
                 try
