@@ -22,7 +22,7 @@ namespace RenvoNor
             // The view is created after the first load, so the Refresh at the end of
             // ChargerDonnees is skipped on that call and only matters for later reloads.
             _vueClients = CollectionViewSource.GetDefaultView(ListeClients);
-            _vueClients.Filter = new Predicate<object>(FiltrerClients);
+            _vueClients.Filter = FiltrerClients;
             dgClients.ItemsSource = _vueClients;
         }
 

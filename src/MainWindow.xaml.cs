@@ -192,8 +192,7 @@ namespace RenvoNor
                         cmd.Parameters.AddWithValue("@user", nomUtilisateur);
                         cmd.Parameters.AddWithValue("@date", DateTime.Today.ToString("yyyy-MM-dd"));
                         cmd.Parameters.AddWithValue("@heure", DateTime.Now.ToString("HH:mm:ss"));
-                        object lastIdObj = cmd.ExecuteScalar();
-                        return (long)lastIdObj;
+                        return (long)cmd.ExecuteScalar()!;
                     }
                 }
             }

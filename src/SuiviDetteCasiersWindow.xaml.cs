@@ -31,12 +31,12 @@ namespace RenvoNor
 
             // Initialisation de la grille des dettes dynamique avec un filtre de recherche
             _vueDettes = CollectionViewSource.GetDefaultView(ListeDettes);
-            _vueDettes.Filter = new Predicate<object>(FiltrerDettes);
+            _vueDettes.Filter = FiltrerDettes;
             dgDettes.ItemsSource = _vueDettes;
 
             // Initialisation de la grille des casiers dynamique avec un filtre de recherche
             _vueCasiers = CollectionViewSource.GetDefaultView(ListeCasiers);
-            _vueCasiers.Filter = new Predicate<object>(FiltrerCasiers);
+            _vueCasiers.Filter = FiltrerCasiers;
             dgCasiers.ItemsSource = _vueCasiers;
 
             // Totals are computed from the full lists, not from the filtered views, so searching
